@@ -152,6 +152,11 @@ namespace SmartCardAuthenticateNS
             get { return certThumbprint; }
             internal set { certThumbprint = value; }
         }
+        public string CryptographicExc
+        {
+            get { return cryptographicExc; }
+            internal set { cryptographicExc = value; }
+        }
 
         /*****************************************************
         ValidateUser 
@@ -684,6 +689,7 @@ namespace SmartCardAuthenticateNS
                     rawdatalengthAsStr = smCardAuthenicate.RawDataLengthAsStr;
                     certasplaintext = smCardAuthenicate.CertAsPlainText;
                     combinedcertsinfo = smCardAuthenicate.CombinedCertsInfo;
+                    cryptographicExc = smCardAuthenicate.CryptographicExc;
 
                     // A false result counts as an error only when a PIN check was requested;
                     // listing alone gives no authentication error.
