@@ -53,8 +53,7 @@ namespace CSharpInjection.Tests
             using (RunningProgram example = RunningProgram.Example())
             {
                 example.Send("TestCallReturnAndPass_ICModel_CS|0|0|0|hi");
-                System.Threading.Thread.Sleep(3000);
-                Assert.DoesNotContain("Num IAC calls", example.Output);
+                example.AssertHeld();
                 example.WaitFor("Num IAC calls: 1", "Return");
                 example.Send("TestCallReturnAndPass_ICModel_CS|0|0|0");
                 string[] results = example.Finish();

@@ -61,6 +61,13 @@ namespace CSharpInjection.Tests
             return Output;
         }
 
+        // Gives a message box the time to show: meanwhile the program prints nothing.
+        public void AssertHeld()
+        {
+            Thread.Sleep(3000);
+            Assert.Equal("", Output);
+        }
+
         // Closes the standard input and waits for the end; the example's results, one per request.
         public string[] Finish(string key = null)
         {

@@ -75,9 +75,7 @@ namespace CSharpInjection.Tests
             using (RunningProgram example = RunningProgram.Example())
             {
                 example.Send("GetIACinstrument_Data|2|0|0");
-                System.Threading.Thread.Sleep(3000);
-                Assert.Equal("", example.Output);
-
+                example.AssertHeld();
                 Guid.Parse(example.Finish("Return").Single());
             }
         }

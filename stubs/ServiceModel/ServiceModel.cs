@@ -120,23 +120,30 @@ namespace System.ServiceModel
         {
             using (pipe)
             {
-                object[] call;
-                while ((call = (object[])PipeWire.Receive(pipe)) != null)
+                try
                 {
-                    object reply;
-                    try
+                    object[] call;
+                    while ((call = (object[])PipeWire.Receive(pipe)) != null)
                     {
-                        reply = contract.GetMethod((string)call[0]).Invoke(singletonInstance, (object[])call[1]);
+                        object reply;
+                        try
+                        {
+                            reply = contract.GetMethod((string)call[0]).Invoke(singletonInstance, (object[])call[1]);
+                        }
+                        catch (TargetInvocationException e)
+                        {
+                            reply = e.InnerException;
+                        }
+                        catch (Exception e)
+                        {
+                            reply = e;
+                        }
+                        PipeWire.Send(pipe, new object[] { reply });
                     }
-                    catch (TargetInvocationException e)
-                    {
-                        reply = e.InnerException;
-                    }
-                    catch (Exception e)
-                    {
-                        reply = e;
-                    }
-                    PipeWire.Send(pipe, new object[] { reply });
+                }
+                catch (IOException)
+                {
+                    // The caller went away mid-call: only this connection ends.
                 }
             }
         }
