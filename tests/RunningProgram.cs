@@ -50,15 +50,9 @@ namespace CSharpInjection.Tests
         }
 
         // Waits until the output holds the text, pressing the key (xdotool's name) meanwhile.
-        public string WaitFor(string text, string key = null, int seconds = 60)
+        public void WaitFor(string text, string key = null)
         {
-            Stopwatch waited = Stopwatch.StartNew();
-            while (!Output.Contains(text))
-            {
-                Assert.True(waited.Elapsed.TotalSeconds < seconds, "waited in vain for \"" + text + "\" in:\n" + Output);
-                Press(key);
-            }
-            return Output;
+            PressUntil(() => Output.Contains(text), key, 60, "\"" + text + "\"");
         }
 
         // Gives a message box the time to show: meanwhile the program prints nothing.
@@ -72,21 +66,21 @@ namespace CSharpInjection.Tests
         public string[] Finish(string key = null)
         {
             process.StandardInput.Close();
-            Stopwatch waited = Stopwatch.StartNew();
-            while (!process.WaitForExit(0))
-            {
-                Assert.True(waited.Elapsed.TotalSeconds < 120, "no end in sight:\n" + Output);
-                Press(key);
-            }
+            PressUntil(() => process.WaitForExit(0), key, 120, "the end");
             process.WaitForExit();
             return Output.Split(new[] { "EntryPoint returned 101" + Environment.NewLine }, StringSplitOptions.None)
                 .Skip(1).Select(result => result.TrimEnd('\r', '\n')).ToArray();
         }
 
-        public static void Press(string key)
+        void PressUntil(Func<bool> done, string key, int seconds, string awaited)
         {
-            Thread.Sleep(300);
-            if (key != null) Process.Start("xdotool", "key " + key).WaitForExit();
+            Stopwatch waited = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(waited.Elapsed.TotalSeconds < seconds, "waited in vain for " + awaited + " in:\n" + Output);
+                Thread.Sleep(300);
+                if (key != null) Process.Start("xdotool", "key " + key).WaitForExit();
+            }
         }
 
         public void Dispose()

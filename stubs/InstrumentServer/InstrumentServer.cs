@@ -46,8 +46,8 @@ namespace InstrumentServer
                     server.connected = line == "connect";
                     foreach (Guid client in server.Clients())
                     {
-                        if (server.connected) server.Callback(client, server.UsesEx ? "OnDeviceConnectedEx" : "OnDeviceConnected", server.DeviceConnected);
-                        else server.Callback(client, server.UsesEx ? "OnDeviceDisconnectedEx" : "OnDeviceDisconnected", server.DeviceDisconnected);
+                        if (server.connected) server.DeviceConnected(client);
+                        else server.DeviceDisconnected(client);
                     }
                 }
             }
@@ -64,16 +64,16 @@ namespace InstrumentServer
             get { return instrumentType >= 4; }
         }
 
-        void DeviceConnected(IInstrumentPublicInterfaceCallbacks channel)
+        void DeviceConnected(Guid client)
         {
-            if (UsesEx) channel.OnDeviceConnectedEx(serialNumber, instrumentType);
-            else channel.OnDeviceConnected(serialNumber, (GsiInstruments)instrumentType);
+            if (UsesEx) Callback(client, "OnDeviceConnectedEx", channel => channel.OnDeviceConnectedEx(serialNumber, instrumentType));
+            else Callback(client, "OnDeviceConnected", channel => channel.OnDeviceConnected(serialNumber, (GsiInstruments)instrumentType));
         }
 
-        void DeviceDisconnected(IInstrumentPublicInterfaceCallbacks channel)
+        void DeviceDisconnected(Guid client)
         {
-            if (UsesEx) channel.OnDeviceDisconnectedEx(instrumentType);
-            else channel.OnDeviceDisconnected((GsiInstruments)instrumentType);
+            if (UsesEx) Callback(client, "OnDeviceDisconnectedEx", channel => channel.OnDeviceDisconnectedEx(instrumentType));
+            else Callback(client, "OnDeviceDisconnected", channel => channel.OnDeviceDisconnected((GsiInstruments)instrumentType));
         }
 
         List<Guid> Clients()
