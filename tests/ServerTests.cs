@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -67,6 +68,25 @@ namespace CSharpInjection.Tests
                 Assert.Equal(Session, example.Finish()[1]);
                 Assert.Contains("OnNewDataEx reached", server.Output);
             }
+        }
+
+        [Fact]
+        public void ModelNamesTheChangedPropertiesForAView()
+        {
+            BrisaRo.IacCommModel model = BrisaRo.IacCommModel.getSingletonInstance;
+            List<string> changed = new List<string>();
+            model.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            using (RunningProgram server = Server(2))
+            {
+                model.InstrumentGSIEnumSelect_CS(2);
+                model.OnConnectCommandExecute_CS();
+                model.OnClearCommandExecute_CS();
+                model.OnDisconnectCommandExecute_CS();
+                server.Finish();
+            }
+
+            Assert.Equal(new[] { "InstrumentGSIEnum_propCS", "ConnectedState_propCS", "SerialNumber_propCS", "InstrumentVersion_propCS",
+                                 "XmlDataString_propCS", "ConnectedState_propCS" }, changed);
         }
 
         [Fact]

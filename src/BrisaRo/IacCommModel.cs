@@ -63,12 +63,12 @@ public static IacCommModel getSingletonInstance
         public string IacCommModelVersion_propCS
         {
             get { return iacCommModelVersion; }
-            set { iacCommModelVersion = value; OnPropertyChanged("IacCommModelVersion"); }
+            set { iacCommModelVersion = value; OnPropertyChanged("IacCommModelVersion_propCS"); }
         }
         public bool ConnectedState_propCS
         {
             get { return connectedState; }
-            set { connectedState = value; OnPropertyChanged("ConnectedState"); }
+            set { connectedState = value; OnPropertyChanged("ConnectedState_propCS"); }
         }
         public GrasonStadler.PublicInterface.GsiInstruments InstrumentGSIEnum_propCS
         {
@@ -84,12 +84,12 @@ public static IacCommModel getSingletonInstance
         public string SerialNumber_propCS
         {
             get { return serialNumber; }
-            set { serialNumber = value; OnPropertyChanged("SerialNumber"); }
+            set { serialNumber = value; OnPropertyChanged("SerialNumber_propCS"); }
         }
         public Version InstrumentVersion_propCS
         {
             get { return instrumentVersion; }
-            set { instrumentVersion = value; OnPropertyChanged("InstrumentVersion"); }
+            set { instrumentVersion = value; OnPropertyChanged("InstrumentVersion_propCS"); }
         }
         public string InstrumentVersionAsString_propCS
         {
@@ -100,7 +100,7 @@ public static IacCommModel getSingletonInstance
         public string XmlDataString_propCS
         {
             get { return xmlDataString; }
-            set { xmlDataString = value; OnPropertyChanged("XmlDataString"); }
+            set { xmlDataString = value; OnPropertyChanged("XmlDataString_propCS"); }
         }
         public int XmlDataStringLength_propCS
         { 
