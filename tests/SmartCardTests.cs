@@ -69,7 +69,8 @@ namespace CSharpInjection.Tests
         public void ListsTheCardsThatCaValidationAndCriteriaLeave()
         {
             string[] results = Run(true, "Return", "GetSmartCardInfo_CS|2|<blank>", "GetSmartCardInfo_CS|102|<blank>",
-                                   "GetSmartCardInfo_CS|102|FindBySubjectName:Card User");
+                                   "GetSmartCardInfo_CS|102|FindBySubjectName:Card User",
+                                   "GetSmartCardInfo_CS|102|FindBySubjectName:Self Signed Card");
 
             AssertCertificates(2, results[0]);
             Assert.DoesNotContain("Self Signed Card", results[0]);
@@ -78,6 +79,8 @@ namespace CSharpInjection.Tests
             Assert.Contains("SimpleName: Self Signed Card||", results[1]);
             AssertCertificates(2, results[2]);
             Assert.DoesNotContain("Self Signed Card", results[2]);
+            AssertCertificates(2, results[3]);
+            Assert.Contains("SimpleName: Self Signed Card||", results[3]);
         }
 
         [Fact]

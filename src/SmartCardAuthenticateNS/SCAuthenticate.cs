@@ -247,9 +247,9 @@ namespace SmartCardAuthenticateNS
 
                                     if (useCertCollection)
                                     {
-                                        // This second filter also keeps only certificates that
-                                        // validate, whatever validateCertificateCA was.
-                                        certificates1 = certificates1.Find(theFindType, findValue, true);
+                                        // This second filter keeps only certificates that
+                                        // validate when validateCertificateCA asks for it.
+                                        certificates1 = certificates1.Find(theFindType, findValue, validateCertificateCA);
                                     }
                                 }
                             }
@@ -302,6 +302,7 @@ namespace SmartCardAuthenticateNS
                             rawdatalength = 0;
                             rawdatalengthAsStr = string.Empty;
                             certThumbprint = string.Empty;
+                            certasplaintext = string.Empty;
                             #endregion
                         }
 
