@@ -170,7 +170,7 @@ namespace SmartCardAuthenticateNS
             X509Certificate2Collection certificates1;
             bool returnVal1 = false;
             bool useCertCollection;
-            int valueStoriesTotal1;
+            int thumbprintPosition;
 
             // The Windows account name opens the combined text and is the data signed below, so
             // the signature is bound to the logged-on user.
@@ -378,17 +378,17 @@ namespace SmartCardAuthenticateNS
                                                 cacisvalidatedstatus = "True";
                                                 combinedcertsinfo = combinedcertsinfo + "CACisValidated: " + cacisvalidatedstatus + strEnd +
                                                     "ValidatedThumbprint: " + cert1.Thumbprint + strEnd;
-                                                valueStoriesTotal1 = 0;
+                                                thumbprintPosition = 0;
                                                 // Every matching position is appended; normally
                                                 // there is only one, since thumbprints are unique
                                                 // within the store.
-                                                while (valueStoriesTotal1 < thumbprints.Length)
+                                                while (thumbprintPosition < thumbprints.Length)
                                                 {
-                                                    if (thumbprints[valueStoriesTotal1].Equals(cert1.Thumbprint))
+                                                    if (thumbprints[thumbprintPosition].Equals(cert1.Thumbprint))
                                                     {
-                                                        combinedcertsinfo = combinedcertsinfo + "ValidatedPosition: " + valueStoriesTotal1.ToString() + strEnd;
+                                                        combinedcertsinfo = combinedcertsinfo + "ValidatedPosition: " + thumbprintPosition.ToString() + strEnd;
                                                     }
-                                                    valueStoriesTotal1++;
+                                                    thumbprintPosition++;
                                                 }
                                                 returnVal1 = true;
                                             }
