@@ -237,16 +237,12 @@ public void InstrumentGSIEnumSelect_CS(int instrumentGSITypeNum)
         public bool CanConnectExecute_CS()
         {
             // Connect is allowed if there was never a connect or the device is not connected.
-            bool result = (factory == null || !ConnectedState_propCS);
-
-            return result;
+            return factory == null || !ConnectedState_propCS;
         }
 
         public bool CanCommandsExecute_CS()
         {
-            bool result = (factory != null && ConnectedState_propCS);
-
-            return result;
+            return factory != null && ConnectedState_propCS;
         }
 
         // Helper function to return a String of the GsiInstrmentEnum (as Int)

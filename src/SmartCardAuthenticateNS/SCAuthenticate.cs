@@ -174,7 +174,7 @@ namespace SmartCardAuthenticateNS
 
             // The Windows account name opens the combined text and is the data signed below, so
             // the signature is bound to the logged-on user.
-            authuser = System.Security.Principal.WindowsIdentity.GetCurrent().Name.ToString(); // current Windows user
+            authuser = System.Security.Principal.WindowsIdentity.GetCurrent().Name; // current Windows user
             combinedcertsinfo = "AuthUser: " + authuser + strEnd;
 
             try
@@ -441,7 +441,6 @@ namespace SmartCardAuthenticateNS
         /// </summary>
         public string ExtractCertificateInfo(ref X509Certificate2 certificate)
         {
-            string certThumbPrint = string.Empty;
             friendlyname = certificate.FriendlyName;
             // Verify builds the chain against the machine's trust settings, so the result can
             // differ between machines for the same certificate.
@@ -471,8 +470,7 @@ namespace SmartCardAuthenticateNS
             certasplaintext = certificate.ToString(true);
             certThumbprint = certificate.Thumbprint;
 
-            // The leading local is always empty, so each block starts straight with "#CERTnum".
-            return (certThumbPrint + "#CERTnum: " + Convert.ToString(certNumCheck) + strEnd +
+            return ("#CERTnum: " + Convert.ToString(certNumCheck) + strEnd +
                     "FriendlyName: " + friendlyname + strEnd +
                     "CertVerifiedStatus: " + certverifiedstatus + strEnd +
                     "SimpleName: " + simplename + strEnd +
