@@ -46,7 +46,6 @@ namespace CSharpInjectionEntryNS
                 // empty input gives an empty key.
                 if (argument.Length > 0) // we need to have a mutex for blocking
                 {
-                {
                     // Created already owned, so a caller waiting on this name blocks until the
                     // result is ready and the mutex is released below, on this same thread.
                     Mutex thisInjectionHold = new Mutex(true, "managedResultHold_" + argument[0]);
@@ -316,7 +315,6 @@ namespace CSharpInjectionEntryNS
                         thisInjectionHold.ReleaseMutex();
                         thisInjectionHold.Dispose();        // we're done with it now...
                     }
-                }
                 }
             }
         }

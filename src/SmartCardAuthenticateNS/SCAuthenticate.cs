@@ -669,7 +669,6 @@ namespace SmartCardAuthenticateNS
                         break;
 
                 }
-            {
                 try
                 {
                     returnVal = smCardAuthenicate.ValidateUser(returnAllTimeValidCerts, validateUsingPIN, selectCertificate, certificatePreselection, selectionCriteria, certValidationFlag == 1);
@@ -707,7 +706,6 @@ namespace SmartCardAuthenticateNS
                 {
                     cryptographicExc += "err: General Exeption- " + ge.Message;
                 }
-            }
             }
             else
             {
